@@ -40,7 +40,13 @@ public class DBConfig
         {
             for (int i = 0; i < 10; i++)
             {
-                dbWork.init();
+                try
+                {
+                    dbWork.init();
+                }
+                catch (Exception)
+                {
+                }
                 if (dbWork.isConnection())
                     return dbWork;
             }

@@ -329,38 +329,40 @@ public class MessageConfig
         //如果账户名存在,核对密码
         string cmdStr = string.Format(DBConfig.Query_Pwd, DBConfig.escapeValue(user_name));
 
-        DBConfig.DbWorkman workman = DBConfig.getDbWorkman();
-        if (workman == null)
+        using (DBConfig.DbWorkman workman = DBConfig.getDbWorkman())
         {
-            resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.ServerError);
-            return resultString;
-        }
-        using (DbDataReader reader = workman.startQuery(cmdStr).ExecuteReader())
-        {
-            if (reader.Read())
+            if (workman == null)
             {
-                string pwdHex = Global.HashToMD5Hex(pwd);
-                string svrPwd = reader["user_pwd"].ToString();
-                if (svrPwd != pwdHex)
-                {
-                    resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.PwdError);
-                    return resultString;
-                }
-            }
-            else
-            {
-                resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.UserNameIsNotExis);
+                resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.ServerError);
                 return resultString;
             }
-        }//using(reader)
+            using (DbDataReader reader = workman.startQuery(cmdStr).ExecuteReader())
+            {
+                if (reader.Read())
+                {
+                    string pwdHex = Global.HashToMD5Hex(pwd);
+                    string svrPwd = reader["user_pwd"].ToString();
+                    if (svrPwd != pwdHex)
+                    {
+                        resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.PwdError);
+                        return resultString;
+                    }
+                }
+                else
+                {
+                    resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.UserNameIsNotExis);
+                    return resultString;
+                }
+            }//using(reader)
 
-        //更新新密码
-        string new_pwdHex = Global.HashToMD5Hex(new_pwd);
+            //更新新密码
+            string new_pwdHex = Global.HashToMD5Hex(new_pwd);
 
-        string modifyPwdCmdStr = string.Format(DBConfig.Update_Password, new object[] { DBConfig.escapeValue(user_name), new_pwdHex });
-        workman.startQuery(modifyPwdCmdStr).ExecuteNonQuery();
+            string modifyPwdCmdStr = string.Format(DBConfig.Update_Password, new object[] { DBConfig.escapeValue(user_name), new_pwdHex });
+            workman.startQuery(modifyPwdCmdStr).ExecuteNonQuery();
 
-        resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.Succeed);
+            resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.Succeed);
+        }//using(workman)
         return resultString;
     }
 

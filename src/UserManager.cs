@@ -9,17 +9,21 @@ using System.Xml.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 /// <summary>
 ///UserManager 的摘要说明
 /// </summary>
 public class UserManager
 {
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static string createKey(string user_name)
     {
         if (user_key_.ContainsKey(user_name))
         {
-            return user_key_[user_name];
+            if (getTime() - authentication_poll_[user_key_[user_name]].time_ <= max_save_time)
+                return user_key_[user_name];
+            authentication_poll_.Remove(user_key_[user_name]);
         }
         uint curTime = getTime();
         if (authentication_poll_.Count >= start_check_size && (curTime - check_time_) > check_space)
@@ -49,13 +53,15 @@ public class UserManager
         return retKey;
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static bool checkKey(string key)
     {
         if (authentication_poll_.ContainsKey(key))
         {
+            bool alive = getTime() - authentication_poll_[key].time_ <= max_save_time;
             user_key_.Remove(authentication_poll_[key].user_name_);
             authentication_poll_.Remove(key);
-            return true;
+            return alive;
         }
         return false;
     }

@@ -1,8 +1,13 @@
 using System;
+using System.Collections;
 using System.Collections.Specialized;
+using System.Data.Common;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using ClassLibrary;
 using Xunit;
 
@@ -105,6 +110,29 @@ public class SdkTests
         Assert.Equal(Result(Config.SdkReturnCode.UserNameIsNotExis), SendSigned(Config.Request_Type_ModifyPwd, NewEmail(), "secret1", "new_pwd", "secret2"));
     }
 
+    // Sessions that this database user holds open
+    static long Connections()
+    {
+        using (DBConfig.DbWorkman workman = DBConfig.getDbWorkman())
+        using (DbDataReader reader = workman.startQuery("select count(*) from information_schema.processlist where user = substring_index(user(), '@', 1)").ExecuteReader())
+        {
+            reader.Read();
+            return Convert.ToInt64(reader[0]);
+        }
+    }
+
+    [Fact]
+    public void ModifyPwd_ReleasesItsConnection()
+    {
+        long before = Connections();
+        for (int i = 0; i < 3; i++)
+        {
+            string name = NewEmail();
+            MessageConfig.onUserModifyPwd(name, "secret1", "secret2", Sign(name, "secret1"));
+        }
+        Assert.Equal(before, Connections());
+    }
+
     [Fact]
     public void ModifyUnAndPwd_TurnsQuickUserIntoNormalUser()
     {
@@ -125,6 +153,29 @@ public class SdkTests
         string key = Field(SendSigned(Config.Request_Type_Login, name, "secret1"), "authentication");
         Assert.Equal(Result(Config.SdkReturnCode.Succeed), Send("type", Config.Request_Type_CheckKey, "key", key));
         Assert.Equal(Result(Config.SdkReturnCode.NotLogic), Send("type", Config.Request_Type_CheckKey, "key", key));
+    }
+
+    [Fact]
+    public void CheckKey_RefusesKeyPastItsLifetime()
+    {
+        string key = UserManager.createKey(NewEmail());
+        IDictionary pool = (IDictionary)typeof(UserManager).GetField("authentication_poll_", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        object data = pool[key];
+        data.GetType().GetField("time_").SetValue(data, UserManager.getTime() - 901);
+        pool[key] = data;
+        Assert.Equal(Result(Config.SdkReturnCode.NotLogic), MessageConfig.onCheckLoginKey(key));
+    }
+
+    [Fact]
+    public void CheckKey_KeepsKeysOfConcurrentLogins()
+    {
+        int accepted = 0;
+        Parallel.For(0, 20000, i =>
+        {
+            if (UserManager.checkKey(UserManager.createKey(i + NewEmail())))
+                Interlocked.Increment(ref accepted);
+        });
+        Assert.Equal(20000, accepted);
     }
 
     [Fact]
