@@ -21,15 +21,15 @@ public class UserManager
     {
         if (user_key_.ContainsKey(user_name))
         {
-            if (getTime() - authentication_poll_[user_key_[user_name]].time_ <= max_save_time)
+            if (getTime() - authentication_pool_[user_key_[user_name]].time_ <= max_save_time)
                 return user_key_[user_name];
-            authentication_poll_.Remove(user_key_[user_name]);
+            authentication_pool_.Remove(user_key_[user_name]);
         }
         uint curTime = getTime();
-        if (authentication_poll_.Count >= start_check_size && (curTime - check_time_) > check_space)
+        if (authentication_pool_.Count >= start_check_size && (curTime - check_time_) > check_space)
         {
             List<string> del_key = new List<string>();
-            foreach (KeyValuePair<string, KeyData> pair in authentication_poll_)
+            foreach (KeyValuePair<string, KeyData> pair in authentication_pool_)
             {
                 if (curTime - pair.Value.time_ > max_save_time)
                 {
@@ -38,8 +38,8 @@ public class UserManager
             }//foreach
             foreach (string key in del_key)
             {
-                user_key_.Remove(authentication_poll_[key].user_name_);
-                authentication_poll_.Remove(key);
+                user_key_.Remove(authentication_pool_[key].user_name_);
+                authentication_pool_.Remove(key);
             }//foreach
 
             check_time_ = curTime;
@@ -48,7 +48,7 @@ public class UserManager
         string keyStr = string.Format(Config.Login_Sign, user_name, curTime, Config.Login_Key);
         string retKey = ClassLibrary.Global.HashToMD5Hex(keyStr);
 
-        authentication_poll_[retKey] = new KeyData(curTime, user_name);
+        authentication_pool_[retKey] = new KeyData(curTime, user_name);
         user_key_[user_name] = retKey;
         return retKey;
     }
@@ -56,11 +56,11 @@ public class UserManager
     [MethodImpl(MethodImplOptions.Synchronized)]
     public static bool checkKey(string key)
     {
-        if (authentication_poll_.ContainsKey(key))
+        if (authentication_pool_.ContainsKey(key))
         {
-            bool alive = getTime() - authentication_poll_[key].time_ <= max_save_time;
-            user_key_.Remove(authentication_poll_[key].user_name_);
-            authentication_poll_.Remove(key);
+            bool alive = getTime() - authentication_pool_[key].time_ <= max_save_time;
+            user_key_.Remove(authentication_pool_[key].user_name_);
+            authentication_pool_.Remove(key);
             return alive;
         }
         return false;
@@ -86,7 +86,7 @@ public class UserManager
         public string user_name_;
     };
 
-    private static Dictionary<string,KeyData> authentication_poll_ = new Dictionary<string, KeyData>();
+    private static Dictionary<string,KeyData> authentication_pool_ = new Dictionary<string, KeyData>();
 
     private static Dictionary<string, string> user_key_ = new Dictionary<string, string>();
 

@@ -159,7 +159,7 @@ public class SdkTests
     public void CheckKey_RefusesKeyPastItsLifetime()
     {
         string key = UserManager.createKey(NewEmail());
-        IDictionary pool = (IDictionary)typeof(UserManager).GetField("authentication_poll_", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        IDictionary pool = (IDictionary)typeof(UserManager).GetField("authentication_pool_", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         object data = pool[key];
         data.GetType().GetField("time_").SetValue(data, UserManager.getTime() - 901);
         pool[key] = data;
