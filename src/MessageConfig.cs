@@ -69,11 +69,10 @@ public class MessageConfig
             string pwdHex = Global.HashToMD5Hex(pwd);
 
             //如果账户名不存在创建新账户
-            string temp1 = Global.HashToMD5Hex(signSource + curTime);
-            string pId = "BRASAREX" + temp1;
-            string creataCmdStr = string.Format(DBConfig.Create_User,
-                new object[] { register_type, pId, DBConfig.escapeValue(user_name), pwdHex, DBConfig.escapeValue(mac_value), DBConfig.escapeValue(idfa_value) });
-            workman.startQuery(creataCmdStr).ExecuteNonQuery();
+            string pId = "BRASAREX" + Global.HashToMD5Hex(signSource + curTime);
+            string createCmdStr = string.Format(DBConfig.Create_User,
+                register_type, pId, DBConfig.escapeValue(user_name), pwdHex, DBConfig.escapeValue(mac_value), DBConfig.escapeValue(idfa_value));
+            workman.startQuery(createCmdStr).ExecuteNonQuery();
             resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.Succeed);
         }
         return resultString;
@@ -137,11 +136,10 @@ public class MessageConfig
             string pwdHex = Global.HashToMD5Hex(pwd);
 
             //如果账户名不存在创建新账户
-            string temp1 = Global.HashToMD5Hex(signSource + curTime);
-            string pId = "BRASAREX" + temp1;
-            string creataCmdStr = string.Format(DBConfig.Create_User, 
-                new object[]{register_type , pId, DBConfig.escapeValue(user_name), pwdHex, DBConfig.escapeValue(mac_value), DBConfig.escapeValue(idfa_value)});
-            workman.startQuery(creataCmdStr).ExecuteNonQuery();
+            string pId = "BRASAREX" + Global.HashToMD5Hex(signSource + curTime);
+            string createCmdStr = string.Format(DBConfig.Create_User, 
+                register_type , pId, DBConfig.escapeValue(user_name), pwdHex, DBConfig.escapeValue(mac_value), DBConfig.escapeValue(idfa_value));
+            workman.startQuery(createCmdStr).ExecuteNonQuery();
             resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.Succeed);
         }
         return resultString;
@@ -178,8 +176,7 @@ public class MessageConfig
         Regex userNameCheck = new Regex(@"(\bQK).*?(\b@nortevel.net)");
         if (!userNameCheck.IsMatch(user_name))
         {
-            int retCode = (int)Config.SdkReturnCode.UserNameIncorrectFormat;
-            resultString = string.Format(Config.Return_Info, retCode);
+            resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.UserNameIncorrectFormat);
             return resultString;
         }
 
@@ -233,11 +230,10 @@ public class MessageConfig
                 string svrpwdHex = Global.HashToMD5Hex(pwd);
 
                 //如果账户名不存在创建新账户
-                string temp1 = Global.HashToMD5Hex(signSource + curTime);
-                string pId = "BRASAREX" + temp1;
-                string creataCmdStr = string.Format(DBConfig.Create_User,
-                    new object[] { (int)Config.DataConfig.Quick_User, pId, DBConfig.escapeValue(user_name), svrpwdHex, DBConfig.escapeValue(mac_value), DBConfig.escapeValue(idfa_value) });
-                workman.startQuery(creataCmdStr).ExecuteNonQuery();
+                string pId = "BRASAREX" + Global.HashToMD5Hex(signSource + curTime);
+                string createCmdStr = string.Format(DBConfig.Create_User,
+                    (int)Config.DataConfig.Quick_User, pId, DBConfig.escapeValue(user_name), svrpwdHex, DBConfig.escapeValue(mac_value), DBConfig.escapeValue(idfa_value));
+                workman.startQuery(createCmdStr).ExecuteNonQuery();
                 {
                     string key = UserManager.createKey(user_name);
                     resultString = string.Format(Config.Return_Login_Info,(int)Config.SdkReturnCode.Succeed, pId, key);
@@ -358,7 +354,7 @@ public class MessageConfig
             //更新新密码
             string new_pwdHex = Global.HashToMD5Hex(new_pwd);
 
-            string modifyPwdCmdStr = string.Format(DBConfig.Update_Password, new object[] { DBConfig.escapeValue(user_name), new_pwdHex });
+            string modifyPwdCmdStr = string.Format(DBConfig.Update_Password, DBConfig.escapeValue(user_name), new_pwdHex);
             workman.startQuery(modifyPwdCmdStr).ExecuteNonQuery();
 
             resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.Succeed);
@@ -383,8 +379,7 @@ public class MessageConfig
         Regex userNameCheck = new Regex(@"^\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$");
         if (!userNameCheck.IsMatch(new_user_name))
         {
-            int retCode = (int)Config.SdkReturnCode.UserNameIsNodeEmail;
-            resultString = string.Format(Config.Return_Info, retCode);
+            resultString = string.Format(Config.Return_Info, (int)Config.SdkReturnCode.UserNameIsNodeEmail);
             return resultString;
         }
 
@@ -447,7 +442,7 @@ public class MessageConfig
             //更新新密码
             string new_pwdHex = Global.HashToMD5Hex(new_pwd);
 
-            string modifyPwdCmdStr = string.Format(DBConfig.Update_UserName_Password, new object[] { DBConfig.escapeValue(user_name),(int)Config.DataConfig.Normal_User, DBConfig.escapeValue(new_user_name), new_pwdHex });
+            string modifyPwdCmdStr = string.Format(DBConfig.Update_UserName_Password, DBConfig.escapeValue(user_name),(int)Config.DataConfig.Normal_User, DBConfig.escapeValue(new_user_name), new_pwdHex);
             workman.startQuery(modifyPwdCmdStr).ExecuteNonQuery();
         }//using(workman)   
 
