@@ -38,8 +38,7 @@ namespace ClassLibrary
             {
                 ReturnValue ret = new ReturnValue();
                 PublicKeyDecrypt(m_PublicKey.ToCharArray(), content.ToCharArray(), ref ret);
-                string value = Encoding.UTF8.GetString(ret.m_Value, 0, Convert.ToInt32(ret.m_Length));
-                return value;
+                return Encoding.UTF8.GetString(ret.m_Value, 0, Convert.ToInt32(ret.m_Length));
             }
             catch (Exception)
             {
@@ -49,8 +48,6 @@ namespace ClassLibrary
 
         public bool Verify(string content,string signedString)
         {
-            bool result = false;
-
             try
             {
                 byte[] contentArray = Encoding.UTF8.GetBytes(content);
@@ -60,10 +57,9 @@ namespace ClassLibrary
                 RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
                 rsa.ImportParameters(rsaParameters);
                 SHA1 sh = new SHA1CryptoServiceProvider();
-                result = rsa.VerifyData(contentArray, sh, signedStringArray);
-                return result;
+                return rsa.VerifyData(contentArray, sh, signedStringArray);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
