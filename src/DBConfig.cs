@@ -59,8 +59,7 @@ public class DBConfig
     {
         public MySQLCommand startQuery(string sql_query)
         {
-            MySQLCommand msqlCom = new MySQLCommand(sql_query, getMysqlCon()); ;
-            return msqlCom;
+            return new MySQLCommand(sql_query, getMysqlCon());
         }
 
         public MySQLConnection getMysqlCon() 

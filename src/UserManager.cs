@@ -71,8 +71,7 @@ public class UserManager
         DateTime dt = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1, 0, 0, 0, 0));
         DateTime result = DateTime.Now;
         TimeSpan span = result - dt;
-        uint curTime = (uint)Math.Round(span.TotalSeconds, MidpointRounding.AwayFromZero);
-        return curTime;
+        return (uint)Math.Round(span.TotalSeconds, MidpointRounding.AwayFromZero);
     }
 
     private struct KeyData
