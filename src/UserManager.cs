@@ -19,13 +19,13 @@ public class UserManager
     [MethodImpl(MethodImplOptions.Synchronized)]
     public static string createKey(string user_name)
     {
+        uint curTime = getTime();
         if (user_key_.ContainsKey(user_name))
         {
-            if (getTime() - authentication_pool_[user_key_[user_name]].time_ <= max_save_time)
+            if (curTime - authentication_pool_[user_key_[user_name]].time_ <= max_save_time)
                 return user_key_[user_name];
             authentication_pool_.Remove(user_key_[user_name]);
         }
-        uint curTime = getTime();
         if (authentication_pool_.Count >= start_check_size && (curTime - check_time_) > check_space)
         {
             List<string> del_key = new List<string>();
